@@ -36,7 +36,7 @@ namespace BIMS_HardwareDevice.CommDevices
         /// reads slave and address values from it.
         /// </summary>
         public UpperCommVer2(int id)
-            : base(id, DiNumSupport: 24, DoNumSupport: 8)
+            : base(id, size_buff_input: 24, size_buff_output: 8)
         {
             InitCOM();
             mBackgroundWorker = new System.ComponentModel.BackgroundWorker();
@@ -47,7 +47,7 @@ namespace BIMS_HardwareDevice.CommDevices
         }
 
         public UpperCommVer2(strUpperConfig config)
-            : base(config, DiNumSupport: 24, DoNumSupport: 8)
+            : base(config, size_buff_input: 24, size_buff_output: 8)
         {
             InitCOM();
             this.tcpModelParam = config.tcpModelParam;

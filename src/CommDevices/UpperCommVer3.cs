@@ -27,7 +27,7 @@ namespace BIMS_HardwareDevice.CommDevices
         int reconnectTimes = 0;         //重新连接次数
 
         public UpperCommVer3(int id)
-            : base(id, DiNumSupport: 24, DoNumSupport: 8)
+            : base(id, size_buff_input: 24, size_buff_output: 8)
         {
             InitCOM();
             mBackgroundWorker = new System.ComponentModel.BackgroundWorker();
@@ -38,7 +38,7 @@ namespace BIMS_HardwareDevice.CommDevices
         }
 
         public UpperCommVer3(strUpperConfig config)
-            : base(config, DiNumSupport: 24, DoNumSupport: 8)
+            : base(config, size_buff_input: 24, size_buff_output: 8)
         {
             InitCOM();
             this.tcpModelParam = config.tcpModelParam;
