@@ -146,6 +146,12 @@ namespace BIMS_HardwareDevice.CommDevices
         /// <param name="id_com">COM设备ID</param>
         public static void RemoveCOMDeviceByID(int id_com)
         {
+            if (!COMDeviceDic.ContainsKey(id_com)) { return; }
+            UpperCommModel device_com = COMDeviceDic[id_com];
+            COMDeviceDic.Remove(id_com);
+            COMPortDic.Remove(device_com.CommPort);
+            HasUsedIPList.Remove(UpperCommModel.Int32_to_IP(device_com.CommPort));
+            device_com.Dispose();
         }
 
         /// <summary>
@@ -154,6 +160,7 @@ namespace BIMS_HardwareDevice.CommDevices
         /// <param name="port_com">IP端口</param>
         public static void RemoveCOMDeviceByPort(int port_com)
         {
+            if (COMPortDic.ContainsKey(port_com)) { RemoveCOMDeviceByID(COMPortDic[port_com]); }
         }
 
         /// <summary>

@@ -532,7 +532,24 @@ namespace BIMS_HardwareDevice.CommDevices
         /// <returns></returns>
         public bool SetRelayStatus(int addr_board, byte flag_io, byte index_relay, byte status_relay)
         {
-            return false;
+            if (null == this[addr_board] || null == this[addr_board].GetRelay(flag_io, index_relay) || !IsOpen)
+            {
+                return false;
+            }
+            try
+            {
+                lock (mLockObj)
+                {
+                    set_command_control(mDataBuff_Command, addr_board, index_relay, status_relay);
+                    mMSComm.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError(ex.ToString());
+                return false;
+            }
         }
         #endregion
 

@@ -375,13 +375,45 @@ namespace BIMS_HardwareDevice.TerminalDevice
         //修改终端设备分组名称
         public static bool RenameDSGroup(string name_old, string name_new)
         {
-            return false;
+            lock (mLockObj)
+            {
+                if (!Dic_DSModelGroups.ContainsKey(name_old))
+                {
+                    Trace.TraceWarning("修改终端设备组失败：设备组（NAME={0}）不存在", name_old);
+                    return false;
+                }
+                if (Dic_DSModelGroups.ContainsKey(name_new))
+                {
+                    Trace.TraceWarning("修改终端设备组失败：设备组（NAME={0}）重复", name_new);
+                    return false;
+                }
+                Dic_DSModelGroups.Add(name_new, Dic_DSModelGroups[name_old]);
+                Dic_DSModelGroups.Remove(name_old);
+                foreach (DSModelInfo modelinfo in Dic_DSModelInfo.Values)
+                {
+                    if (modelinfo._group == name_old) { modelinfo._group = name_new; }
+                }
+                return true;
+            }
         }
 
         //移除终端设备分组
         public static bool RemoveDSGroup(string groupName)
         {
-            return false;
+            lock (mLockObj)
+            {
+                if (!Dic_DSModelGroups.ContainsKey(groupName))
+                {
+                    Trace.TraceWarning("移除终端设备组失败：设备组（NAME={0}）不存在", groupName);
+                    return false;
+                }
+                foreach (DSModelInfo modelinfo in new List<DSModelInfo>(Dic_DSModelInfo.Values))
+                {
+                    if (modelinfo._group == groupName) { RemoveDSModel(modelinfo._ip); }
+                }
+                Dic_DSModelGroups.Remove(groupName);
+                return true;
+            }
         }
 
         #endregion

@@ -182,6 +182,7 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
         #region 释放接口
         public void Dispose()
         {
+            UpdateEndpoint(m_ip, m_port);
         }
         #endregion
         #region 功能方法
@@ -693,17 +694,20 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
 
         protected override string parse_receive(byte[] data, int size)
         {
-            // Returning null means the receive loop raises no event. end_receive still runs,
-            // because null is not "try".
-            return null;
+            // An empty result means the receive loop raises no event; end_receive still runs.
+            string parseMsg;
+            if (ParseReceiveMsgText("CardReader", base.parse_receive(data, size), out parseMsg))
+            {
+                m_iMsgParseCount++;
+            }
+            return parseMsg;
         }
 
         protected override void end_receive()
         {
             try
             {
-                // m_iMsgParseCount is never raised here, so this send only fires if a subclass or
-                // an external caller moves it to 10 or more.
+                // Every tenth parsed message is answered with this command.
                 if (m_iMsgParseCount >= 10)
                 {
                     Byte[] bt = System.Text.Encoding.UTF8.GetBytes("ACFCF0020001F3;");
