@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BIMS_HardwareDevice.TerminalDevice;
+using BIMS_HardwareDevice.TerminalDevice.DeviceSockets;
+using BIMS_RuntimeObject;
+using Xunit;
+
+namespace BIMS_HardwareDevice.Tests
+{
+    public class TerminalDeviceTests
+    {
+        const string CardFrame = "Msg:Card:ACFB000112345678901234567890ABCD;Serial:OK";
+        const string CardText = "CardID=12345678901234567890;Serial=OK";
+
+        static string ReadText(TcpClient client, int size)
+        {
+            var buffer = new byte[size];
+            int count = client.GetStream().Read(buffer, 0, size);
+            return Encoding.UTF8.GetString(buffer, 0, count);
+        }
+
+        [Fact]
+        public void RegistryKeepsGroupsAndDevices()
+        {
+            Assert.True(DataExchangeService.AddDSGroup("gate"));
+            Assert.False(DataExchangeService.AddDSGroup("gate"));
+            Assert.True(DataExchangeService.AddDSGroup("yard"));
+            Assert.True(DataExchangeService.AddDSModel("gate", "InsideScreen", "127.0.0.11", 40010));
+            Assert.True(DataExchangeService.AddDSModel("gate", "PiPad2", "127.0.0.12", 40011, 1));
+            Assert.False(DataExchangeService.AddDSModel("gate", "CardReader", "127.0.0.11", 40010));
+            Assert.False(DataExchangeService.AddDSModel("none", "CardReader", "127.0.0.13", 40010));
+            Assert.IsType<DS_InsideScreen>(DataExchangeService.GetDSModel("127.0.0.11"));
+            Assert.IsType<DS_PiPad>(DataExchangeService.GetDSModel("gate", "PiPad2"));
+
+            Assert.True(DataExchangeService.ModifyDSModel_Endpoint("127.0.0.11", "127.0.0.14", 40014));
+            Assert.Null(DataExchangeService.GetDSModel("127.0.0.11"));
+            Assert.Equal(40014, DataExchangeService.GetDSModel("127.0.0.14").iPort);
+
+            Assert.False(DataExchangeService.RenameDSGroup("none", "door"));
+            Assert.False(DataExchangeService.RenameDSGroup("gate", "yard"));
+            Assert.True(DataExchangeService.RenameDSGroup("gate", "door"));
+            Assert.Null(DataExchangeService.GetDSModel("gate", "InsideScreen"));
+            Assert.Same(DataExchangeService.GetDSModel("127.0.0.14"), DataExchangeService.GetDSModel("door", "InsideScreen"));
+
+            Assert.True(DataExchangeService.RemoveDSModel("127.0.0.12"));
+            Assert.False(DataExchangeService.RemoveDSModel("127.0.0.12"));
+            Assert.Null(DataExchangeService.GetDSModel("door", "PiPad2"));
+
+            Assert.True(DataExchangeService.RemoveDSGroup("door"));
+            Assert.False(DataExchangeService.RemoveDSGroup("door"));
+            Assert.Null(DataExchangeService.GetDSModel("127.0.0.14"));
+            Assert.Empty(DataExchangeService.Dic_DSModelInfo);
+            Assert.True(DataExchangeService.RemoveDSGroup("yard"));
+        }
+
+        [Fact]
+        public void SocketServiceReceivesACardReaderSwipe()
+        {
+            ConfigManager.IP_TerminalService = "127.0.0.1";
+            ConfigManager.Port_TerminalService = TestSupport.FreePort();
+            Assert.Equal(0, DataExchangeService.CreateTcpServer());
+            var received = new BlockingCollection<string>();
+            try
+            {
+                Assert.True(DataExchangeService.AddDSGroup("gate"));
+                Assert.True(DataExchangeService.AddDSModel("gate", "CardReader", "127.0.0.1", 40010));
+                DSModel reader = DataExchangeService.GetDSModel("127.0.0.1");
+                reader.Event_ReceiveData += (group, name, ip, message) => received.Add(group + "/" + name + " " + ip + " " + message);
+
+                using (var client = new TcpClient("127.0.0.1", ConfigManager.Port_TerminalService))
+                {
+                    client.ReceiveTimeout = 5000;
+                    Assert.Equal("CardReader/getCmd:ACFCF0020000F2", ReadText(client, 32));
+                    client.GetStream().Write(Encoding.UTF8.GetBytes(CardFrame), 0, CardFrame.Length);
+                    string message;
+                    Assert.True(received.TryTake(out message, 5000));
+                    Assert.Equal("gate/CardReader 127.0.0.1 " + CardText, message);
+                    Assert.Equal(1, reader.iState);
+
+                    // Removing the device stops its receive thread and closes its socket.
+                    Assert.True(DataExchangeService.RemoveDSGroup("gate"));
+                    var rest = new byte[64];
+                    int count;
+                    while ((count = client.GetStream().Read(rest, 0, rest.Length)) > 0) { }
+                    Assert.Equal(0, count);
+                }
+            }
+            finally
+            {
+                DataExchangeService.Close();
+            }
+        }
+
+        [Fact]
+        public void SdkPathSendsScreenCallsAndReceivesCards()
+        {
+            ConfigManager.PiPadSDKVersionFlag = 1;
+            var panel = new TcpListener(IPAddress.Loopback, 0);
+            panel.Start();
+            var received = new BlockingCollection<string>();
+            try
+            {
+                Assert.True(DataExchangeService.AddDSGroup("pads"));
+                Assert.True(DataExchangeService.AddDSModel("pads", "PiPad", "127.0.0.1", ((IPEndPoint)panel.LocalEndpoint).Port, 1));
+                DSModel pad = DataExchangeService.GetDSModel("127.0.0.1");
+                pad.Event_ReceiveData += (group, name, ip, message) => received.Add(message);
+
+                DataExchangeService.connectOneDevice(pad);
+                Assert.True(pad.iDevicesID > 0);
+                using (TcpClient device = panel.AcceptTcpClient())
+                using (var lines = new StreamReader(device.GetStream()))
+                {
+                    device.ReceiveTimeout = 5000;
+                    pad.SendData(DS_InsideScreen.strFormatNotifyText("hello", 0, 0, 5));
+                    Assert.Equal("NetCtr_ScreenPrint hello 0 0 5", lines.ReadLine());
+                    DataExchangeService.setPipadOutSideScreenStaticText("ad", "13800000000");
+                    Assert.Equal("NetCtr_ScreenTextAndTel 0 13800000000 ad 100", lines.ReadLine());
+
+                    byte[] frame = Encoding.UTF8.GetBytes("Device:CardReader;" + CardFrame + ";");
+                    device.GetStream().Write(frame, 0, frame.Length);
+                    string message;
+                    Assert.True(received.TryTake(out message, 5000));
+                    Assert.Equal(CardText, message);
+                    Assert.Equal("NetCtr_ScreenFeadBack 0 10", lines.ReadLine());
+
+                    DataExchangeService.disConnectOneDevice(pad);
+                    Assert.Equal(-1, pad.iDevicesID);
+                    Assert.Null(lines.ReadLine());
+                }
+            }
+            finally
+            {
+                DataExchangeService.RemoveDSGroup("pads");
+                panel.Stop();
+                ConfigManager.PiPadSDKVersionFlag = 0;
+            }
+        }
+
+        [Fact]
+        public void MessageHelpersFormatAndParse()
+        {
+            Assert.Equal("InsideScreen/notify:hi,1-2-3", DS_InsideScreen.strFormatNotifyText("hi", 1, 2, 3));
+            Assert.Equal("InsideScreen/assess:80,90", DS_InsideScreen.strFormatAssessText(80, 90));
+            Assert.Equal("InsideScreen/beginWork:Li,2026-12-14", DS_InsideScreen.strFormatBeginWorkText("Li", "2026-12-14"));
+            Assert.Equal("CardReader/setCmd:X", DS_CardReader.strFormatCardReaderSetWorkIDAutoReSendCmd("X"));
+            Assert.Equal("Main/cmd:Reboot", DS_PiPad.strFormatRebootCmd());
+
+            string parsed;
+            Assert.True(DS_CardReader.ParseReceiveMsgText("CardReader", CardFrame, out parsed));
+            Assert.Equal(CardText, parsed);
+            Assert.True(DS_CardReader.ParseReceiveMsgText("CardReader", "Msg:Card:ACFB00010001;Serial:NG", out parsed));
+            Assert.Equal("CardID=EmptyCardID;Serial=NG", parsed);
+            Assert.False(DS_CardReader.ParseReceiveMsgText("CardReader", "Msg:Card:ACFB00010001", out parsed));
+            Assert.False(DS_CardReader.ParseReceiveMsgText("InsideScreen", CardFrame, out parsed));
+        }
+    }
+}
