@@ -66,6 +66,16 @@ namespace BIMS_HardwareDevice.ModbusBase
 
         protected override int DataLength { get { return (Count + 7) / 8; } }
 
+        public override object ApplyTo(ModbusModel model)
+        {
+            var bits = new bool[Count];
+            for (int i = 0; i < Count; i++)
+                bits[i] = Get(model, (ushort)(Address + i));
+            return bits;
+        }
+
+        protected abstract bool Get(ModbusModel model, ushort address);
+
         protected override object ParseData(byte[] data, int offset)
         {
             var bits = new bool[Count];
@@ -91,13 +101,7 @@ namespace BIMS_HardwareDevice.ModbusBase
     {
         public ModbusReadCoils(byte slave, ushort address, ushort count) : base(1, slave, address, count) { }
 
-        public override object ApplyTo(ModbusModel model)
-        {
-            var bits = new bool[Count];
-            for (int i = 0; i < Count; i++)
-                bits[i] = model.GetDO(Slave, (ushort)(Address + i));
-            return bits;
-        }
+        protected override bool Get(ModbusModel model, ushort address) { return model.GetDO(Slave, address); }
     }
 
     /// <summary>
@@ -107,13 +111,7 @@ namespace BIMS_HardwareDevice.ModbusBase
     {
         public ModbusReadInputs(byte slave, ushort address, ushort count) : base(2, slave, address, count) { }
 
-        public override object ApplyTo(ModbusModel model)
-        {
-            var bits = new bool[Count];
-            for (int i = 0; i < Count; i++)
-                bits[i] = model.GetDI(Slave, (ushort)(Address + i));
-            return bits;
-        }
+        protected override bool Get(ModbusModel model, ushort address) { return model.GetDI(Slave, address); }
     }
 
     /// <summary>
