@@ -16,21 +16,25 @@ namespace Devices
 
         static void Main(string[] args)
         {
-            if (args.Length >= 3 && args[0] == "modbus")
+            if ((args.Length >= 3 && args[0] == "modbus") || (args.Length >= 4 && args[0] == "modbus-dial"))
             {
-                // modbus <port> <bits> [address]: every slave id sees the bits from address on.
-                Seed(args[2], args.Length > 3 ? ushort.Parse(args[3]) : (ushort)0);
-                Serve(int.Parse(args[1]), ServeModbus);
-                ReadLines(line => Seed(line, args.Length > 3 ? ushort.Parse(args[3]) : (ushort)0));
-            }
-            else if (args.Length >= 4 && args[0] == "modbus-dial")
-            {
-                // modbus-dial <host> <port> <bits> [address]
-                Seed(args[3], args.Length > 4 ? ushort.Parse(args[4]) : (ushort)0);
-                var client = new TcpClient(args[1], int.Parse(args[2]));
-                Console.WriteLine("dialed {0}:{1}", args[1], args[2]);
-                Start(() => ServeModbus(client));
-                ReadLines(line => Seed(line, args.Length > 4 ? ushort.Parse(args[4]) : (ushort)0));
+                // modbus <port> <bits> [address] | modbus-dial <host> <port> <bits> [address]:
+                // every slave id sees the bits from address on.
+                bool dial = args[0] == "modbus-dial";
+                int bitsAt = dial ? 3 : 2;
+                ushort address = args.Length > bitsAt + 1 ? ushort.Parse(args[bitsAt + 1]) : (ushort)0;
+                Seed(args[bitsAt], address);
+                if (dial)
+                {
+                    var client = new TcpClient(args[1], int.Parse(args[2]));
+                    Console.WriteLine("dialed {0}:{1}", args[1], args[2]);
+                    Start(() => ServeModbus(client));
+                }
+                else
+                {
+                    Serve(int.Parse(args[1]), ServeModbus);
+                }
+                ReadLines(line => Seed(line, address));
             }
             else if (args.Length >= 4 && args[0] == "kgw")
             {
