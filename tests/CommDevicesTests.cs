@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using BIMS_HardwareDevice.CommDevices;
 using BIMS_HardwareDevice.CommDevices.modules;
 using BIMS_RuntimeObject;
@@ -129,14 +131,47 @@ namespace BIMS_HardwareDevice.Tests
         }
 
         [Fact]
-        public void RelayIsNotSetOnAClosedPortOrAMissingBoard()
+        public void NetworkSettingsSurviveARestart()
         {
-            var device = new Ver1Frames(Serial(0, 5, 1));
-            device.AddBoards(1, 0, 8, 8);
-            Assert.False(device.IsOpen);
-            Assert.False(device.SetRelayStatus(0, 1, 0, 0xFF));
-            Assert.False(device.SetRelayStatus(3, 1, 0, 0xFF));
-            device.Dispose();
+            var param = new IOModuleParam { device_IP = "127.0.0.1", slave = 1, DI_start_address = 100, DI_count = 2, DO_start_address = 116, DO_count = 2 };
+            int port = (int)UpperCommModel.IP_to_Int32("127.0.0.1");
+            UpperCommModel.CreateUpperComm(new strUpperConfig(0, port, (int)DeviceType.NetSerial, 2, 200, "tcp", false, param)).Dispose();
+            Assert.Equal(1, COMDeviceManager.ImportFromDefaultConfigFile());
+
+            var upper = new strUpperConfig();
+            Assert.Equal(0, CommConfig.ReadUpperConfigByID(0, ref upper));
+            Assert.Equal(200, upper._PollingInterval);
+            Assert.Equal(1, upper.tcpModelParam.slave);
+            Assert.Equal(2, upper.tcpModelParam.DI_count);
+        }
+
+        [Fact]
+        public void RelayFrameReachesAKgwBoard()
+        {
+            // UpperCommVer3 always dials port 6000, so the board listens on an address of its own;
+            // in "f-dx" mode it is not polled, so the control frame is all that is sent.
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.77"), 6000);
+            listener.Start();
+            int port = (int)UpperCommModel.IP_to_Int32("127.0.0.77");
+            UpperCommModel device = UpperCommModel.CreateUpperComm(new strUpperConfig(0, port, (int)DeviceType.NetSerial, 5, 100, "f-dx", false, ConfigBaseData.GetIOModlueParam("KGW-CS I4O4")));
+            try
+            {
+                device.AddBoards(1, 0, 4, 4);
+                Assert.False(device.SetRelayStatus(0, 1, 2, 1));
+                Assert.True(device.OpenCOM());
+                using (TcpClient board = listener.AcceptTcpClient())
+                {
+                    board.ReceiveTimeout = 5000;
+                    Assert.True(device.SetRelayStatus(0, 1, 2, 1));
+                    Assert.Equal(new byte[] { 0x55, 0x01, 0x12, 0, 0, 0, 2, 0x6A }, new BinaryReader(board.GetStream()).ReadBytes(8));
+                    Assert.False(device.SetRelayStatus(3, 1, 2, 1));
+                }
+            }
+            finally
+            {
+                device.Dispose();
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -353,12 +353,12 @@ namespace BIMS_HardwareDevice.CommDevices
                 m_iType = strConfig._Type;
                 ID_VER = strConfig._iVerID;
                 TransMode = strConfig._TransMode;
+                this.tcpModelParam = strConfig.tcpModelParam;
                 // These go through the property setters rather than the fields. A stored value
                 // that differs from the defaults (100 ms, false) triggers a save right after
-                // loading.
+                // loading, so tcpModelParam is assigned first.
                 PollingInterval = strConfig._PollingInterval;
                 IsAutoOpenCOM = strConfig._IsAutoOpen;
-                this.tcpModelParam = strConfig.tcpModelParam;
             }
             else //未保存过该设备，创建默认配置输出文件
             {
@@ -393,10 +393,10 @@ namespace BIMS_HardwareDevice.CommDevices
             m_iCommPort = config._iCommPort;
             ID_VER = config._iVerID;
             TransMode = config._TransMode;
+            this.tcpModelParam = config.tcpModelParam;
             // Set through the property, so a value other than 100 triggers another save of the
             // config.
             PollingInterval = config._PollingInterval;
-            this.tcpModelParam = config.tcpModelParam;
             IsAutoOpenCOM = config._IsAutoOpen;
 
             mBoardDic = new Dictionary<int, BoardModel>();
@@ -541,7 +541,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 lock (mLockObj)
                 {
                     set_command_control(mDataBuff_Command, addr_board, index_relay, status_relay);
-                    mMSComm.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
+                    write_command();
                 }
                 return true;
             }
@@ -566,6 +566,13 @@ namespace BIMS_HardwareDevice.CommDevices
         /// </summary>
         protected virtual void init_com_param()
         {
+        }
+        /// <summary>
+        /// 发送命令缓冲区，调用者持有mLockObj；网络版子类重写
+        /// </summary>
+        protected virtual void write_command()
+        {
+            mMSComm.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
         }
         protected void mMSComm_OnComm(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {

@@ -226,6 +226,11 @@ namespace BIMS_HardwareDevice.CommDevices
             return;
         }
 
+        protected override void write_command()
+        {
+            stream.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
+        }
+
         protected override void set_command_query(byte[] data_command, int addr_board, byte index_relay)
         {
             // Query frame is 8 bytes: 0x55, host 0x01, command 0x10, four zero bytes, then a

@@ -143,7 +143,8 @@ namespace Devices
         }
 
         // Answers the 8-byte 0x55 query with a 0x22 frame: inputs in bytes 3-4, outputs in 5-6,
-        // byte 7 the low byte of the sum of bytes 0-6.
+        // byte 7 the low byte of the sum of bytes 0-6. A 0x12 control frame sets the outputs to
+        // its bytes 5-6 and gets no reply.
         static void ServeKgw(TcpClient client)
         {
             var query = new byte[8];
@@ -152,7 +153,9 @@ namespace Devices
                 NetworkStream stream = client.GetStream();
                 while (Read(stream, query) == 8)
                 {
-                    if (query[0] != 0x55 || query[2] != 0x10 || Sum(query) != query[7]) { continue; }
+                    if (query[0] != 0x55 || Sum(query) != query[7]) { continue; }
+                    if (query[2] == 0x12) { outputsMask = (ushort)(query[5] << 8 | query[6]); Console.WriteLine("outputs {0:X4}", outputsMask); }
+                    if (query[2] != 0x10) { continue; }
                     var reply = new byte[] { 0x22, query[1], 0x10, (byte)(inputsMask >> 8), (byte)inputsMask, (byte)(outputsMask >> 8), (byte)outputsMask, 0 };
                     reply[7] = Sum(reply);
                     stream.Write(reply, 0, reply.Length);
