@@ -45,6 +45,7 @@ namespace BIMS_HardwareDevice.Tests
             Assert.True(DataExchangeService.RenameDSGroup("gate", "door"));
             Assert.Null(DataExchangeService.GetDSModel("gate", "InsideScreen"));
             Assert.Same(DataExchangeService.GetDSModel("127.0.0.14"), DataExchangeService.GetDSModel("door", "InsideScreen"));
+            Assert.Equal("door", DataExchangeService.GetDSModel("127.0.0.14").strGroupName);
 
             Assert.True(DataExchangeService.RemoveDSModel("127.0.0.12"));
             Assert.False(DataExchangeService.RemoveDSModel("127.0.0.12"));
@@ -136,6 +137,50 @@ namespace BIMS_HardwareDevice.Tests
             {
                 DataExchangeService.RemoveDSGroup("pads");
                 panel.Stop();
+                ConfigManager.PiPadSDKVersionFlag = 0;
+            }
+        }
+
+        [Fact]
+        public void SdkPathLogsOutAMovedOrRemovedPanel()
+        {
+            ConfigManager.PiPadSDKVersionFlag = 1;
+            var oldPanel = new TcpListener(IPAddress.Loopback, 0);
+            var newPanel = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            oldPanel.Start();
+            newPanel.Start();
+            var received = new BlockingCollection<string>();
+            try
+            {
+                Assert.True(DataExchangeService.AddDSGroup("pads"));
+                Assert.True(DataExchangeService.AddDSModel("pads", "PiPad", "127.0.0.1", ((IPEndPoint)oldPanel.LocalEndpoint).Port, 1));
+                DSModel pad = DataExchangeService.GetDSModel("127.0.0.1");
+                pad.Event_ReceiveData += (group, name, ip, message) => received.Add(message);
+                DataExchangeService.connectOneDevice(pad);
+                using (TcpClient device = oldPanel.AcceptTcpClient())
+                {
+                    device.ReceiveTimeout = 5000;
+                    Assert.True(DataExchangeService.ModifyDSModel_Endpoint("127.0.0.1", "127.0.0.2", ((IPEndPoint)newPanel.LocalEndpoint).Port));
+                    Assert.Equal(-1, pad.iDevicesID);
+                    Assert.Equal(0, device.GetStream().Read(new byte[8], 0, 8));
+                }
+
+                DataExchangeService.connectOneDevice(pad);
+                Assert.True(pad.iDevicesID > 0);
+                using (TcpClient device = newPanel.AcceptTcpClient())
+                {
+                    Assert.True(DataExchangeService.RemoveDSModel("127.0.0.2"));
+                    byte[] frame = Encoding.UTF8.GetBytes("Device:CardReader;" + CardFrame + ";");
+                    device.GetStream().Write(frame, 0, frame.Length);
+                    string message;
+                    Assert.False(received.TryTake(out message, 1000));
+                }
+            }
+            finally
+            {
+                DataExchangeService.RemoveDSGroup("pads");
+                oldPanel.Stop();
+                newPanel.Stop();
                 ConfigManager.PiPadSDKVersionFlag = 0;
             }
         }

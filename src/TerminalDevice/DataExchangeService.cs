@@ -389,6 +389,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
                 }
                 Dic_DSModelGroups.Add(name_new, Dic_DSModelGroups[name_old]);
                 Dic_DSModelGroups.Remove(name_old);
+                foreach (TerminalDevice.DeviceSockets.DSModel dsModel in Dic_DSModelGroups[name_new].Values) { dsModel.strGroupName = name_new; }
                 foreach (DSModelInfo modelinfo in Dic_DSModelInfo.Values)
                 {
                     if (modelinfo._group == name_old) { modelinfo._group = name_new; }

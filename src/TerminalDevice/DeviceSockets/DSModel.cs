@@ -105,6 +105,7 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
         public string strGroupName
         {
             get { return m_group; }
+            set { m_group = value; }
         }
 
         //获取当前设备名称
@@ -790,7 +791,16 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
                 base.UpdateEndpoint(_ip, _port);
             }
             else
-            { }
+            {
+                // 已登录则先退出，下次连接或重连线程在新地址登录
+                if (m_lastDevice_id > 0)
+                {
+                    PiPadAPI.NetCtr_logout(m_lastDevice_id);
+                    iDevicesID = -1;
+                }
+                m_ip = _ip;
+                m_port = _port;
+            }
         }
 
         public override void SendPhoto(string filePath, int is_bg_or_photo = 0)
