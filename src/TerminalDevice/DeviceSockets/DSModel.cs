@@ -793,11 +793,7 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
             else
             {
                 // 已登录则先退出，下次连接或重连线程在新地址登录
-                if (m_lastDevice_id > 0)
-                {
-                    PiPadAPI.NetCtr_logout(m_lastDevice_id);
-                    iDevicesID = -1;
-                }
+                DataExchangeService.disConnectOneDevice(this);
                 m_ip = _ip;
                 m_port = _port;
             }
