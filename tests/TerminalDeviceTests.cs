@@ -16,6 +16,23 @@ namespace BIMS_HardwareDevice.Tests
         const string CardFrame = "Msg:Card:ACFB000112345678901234567890ABCD;Serial:OK";
         const string CardText = "CardID=12345678901234567890;Serial=OK";
 
+        static readonly byte[] PadCardFrame = Encoding.UTF8.GetBytes("Device:CardReader;" + CardFrame + ";");
+
+        /// <summary>
+        /// Registers a PiPad at 127.0.0.1 and the panel's port in group "pads", collects its
+        /// messages, and logs it in through the SDK.
+        /// </summary>
+        static DSModel ConnectPad(TcpListener panel, BlockingCollection<string> received)
+        {
+            Assert.True(DataExchangeService.AddDSGroup("pads"));
+            Assert.True(DataExchangeService.AddDSModel("pads", "PiPad", "127.0.0.1", ((IPEndPoint)panel.LocalEndpoint).Port, 1));
+            DSModel pad = DataExchangeService.GetDSModel("127.0.0.1");
+            pad.Event_ReceiveData += (group, name, ip, message) => received.Add(message);
+            DataExchangeService.connectOneDevice(pad);
+            Assert.True(pad.iDevicesID > 0);
+            return pad;
+        }
+
         static string ReadText(TcpClient client, int size)
         {
             var buffer = new byte[size];
@@ -105,13 +122,7 @@ namespace BIMS_HardwareDevice.Tests
             var received = new BlockingCollection<string>();
             try
             {
-                Assert.True(DataExchangeService.AddDSGroup("pads"));
-                Assert.True(DataExchangeService.AddDSModel("pads", "PiPad", "127.0.0.1", ((IPEndPoint)panel.LocalEndpoint).Port, 1));
-                DSModel pad = DataExchangeService.GetDSModel("127.0.0.1");
-                pad.Event_ReceiveData += (group, name, ip, message) => received.Add(message);
-
-                DataExchangeService.connectOneDevice(pad);
-                Assert.True(pad.iDevicesID > 0);
+                DSModel pad = ConnectPad(panel, received);
                 using (TcpClient device = panel.AcceptTcpClient())
                 using (var lines = new StreamReader(device.GetStream()))
                 {
@@ -121,8 +132,7 @@ namespace BIMS_HardwareDevice.Tests
                     DataExchangeService.setPipadOutSideScreenStaticText("ad", "13800000000");
                     Assert.Equal("NetCtr_ScreenTextAndTel 0 13800000000 ad 100", lines.ReadLine());
 
-                    byte[] frame = Encoding.UTF8.GetBytes("Device:CardReader;" + CardFrame + ";");
-                    device.GetStream().Write(frame, 0, frame.Length);
+                    device.GetStream().Write(PadCardFrame, 0, PadCardFrame.Length);
                     string message;
                     Assert.True(received.TryTake(out message, 5000));
                     Assert.Equal(CardText, message);
@@ -152,11 +162,7 @@ namespace BIMS_HardwareDevice.Tests
             var received = new BlockingCollection<string>();
             try
             {
-                Assert.True(DataExchangeService.AddDSGroup("pads"));
-                Assert.True(DataExchangeService.AddDSModel("pads", "PiPad", "127.0.0.1", ((IPEndPoint)oldPanel.LocalEndpoint).Port, 1));
-                DSModel pad = DataExchangeService.GetDSModel("127.0.0.1");
-                pad.Event_ReceiveData += (group, name, ip, message) => received.Add(message);
-                DataExchangeService.connectOneDevice(pad);
+                DSModel pad = ConnectPad(oldPanel, received);
                 using (TcpClient device = oldPanel.AcceptTcpClient())
                 {
                     device.ReceiveTimeout = 5000;
@@ -170,8 +176,7 @@ namespace BIMS_HardwareDevice.Tests
                 using (TcpClient device = newPanel.AcceptTcpClient())
                 {
                     Assert.True(DataExchangeService.RemoveDSModel("127.0.0.2"));
-                    byte[] frame = Encoding.UTF8.GetBytes("Device:CardReader;" + CardFrame + ";");
-                    device.GetStream().Write(frame, 0, frame.Length);
+                    device.GetStream().Write(PadCardFrame, 0, PadCardFrame.Length);
                     string message;
                     Assert.False(received.TryTake(out message, 1000));
                 }
