@@ -1,6 +1,8 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using BIMS_HardwareDevice.CommDevices;
 using BIMS_HardwareDevice.CommDevices.modules;
 using BIMS_RuntimeObject;
@@ -41,6 +43,26 @@ namespace BIMS_HardwareDevice.Tests
             var frame = new byte[] { 0x22, (byte)addr_board, 0, 0, inputs, 0, 0, 0 };
             frame[7] = (byte)(0x22 + addr_board + inputs);
             return frame;
+        }
+
+        /// <summary>
+        /// Plays a KGW-CS board: answers up to count queries with inputs 0 and 2 on, and returns
+        /// how many it answered before the connection closed or went quiet.
+        /// </summary>
+        static int AnswerQueries(TcpClient board, int count)
+        {
+            var query = new byte[8];
+            int answered = 0;
+            try
+            {
+                while (answered < count && 8 == board.GetStream().Read(query, 0, 8))
+                {
+                    board.GetStream().Write(new byte[] { 0x22, 0x01, 0x10, 0x00, 0x05, 0x00, 0x00, 0x38 }, 0, 8);
+                    answered++;
+                }
+            }
+            catch (IOException) { }
+            return answered;
         }
 
         public CommDevicesTests()
@@ -90,12 +112,15 @@ namespace BIMS_HardwareDevice.Tests
                 "<COM ID=\"1\" Type=\"1\" Port=\"2130706433\" PollingInterval=\"100\" IsAutoOpen=\"False\" TransMode=\"tcp\" VerID=\"5\" Slave=\"1\" IP=\"127.0.0.1\" DI_Start_Address=\"0\" DI_Count=\"4\" DO_Start_Address=\"0\" DO_Count=\"4\">" +
                 "<Boards><Board Addr=\"0\" VerID=\"5\"><Inputs><Relay Index=\"0\" Describe=\"in\" IsStatusReverse=\"False\" /></Inputs><Outputs/></Board></Boards></COM>" +
                 "<COM ID=\"2\" Type=\"1\" Port=\"2130706434\" PollingInterval=\"100\" IsAutoOpen=\"False\" TransMode=\"tcp\" VerID=\"2\" Slave=\"1\" IP=\"127.0.0.2\" DI_Start_Address=\"100\" DI_Count=\"8\" DO_Start_Address=\"116\" DO_Count=\"2\"><Boards/></COM>" +
+                // An older entry without Type is a serial device, whatever the entry before it was.
+                "<COM ID=\"3\" Port=\"9\" PollingInterval=\"100\" IsAutoOpen=\"False\" TransMode=\"h-dx\" VerID=\"0\"><Boards/></COM>" +
                 "</COMS>");
 
-            Assert.Equal(3, COMDeviceManager.ImportFromDefaultConfigFile());
+            Assert.Equal(4, COMDeviceManager.ImportFromDefaultConfigFile());
             Assert.IsType<UpperCommVer1>(COMDeviceManager.GetCOMDeviceByID(0));
             Assert.IsType<UpperCommVer3>(COMDeviceManager.GetCOMDeviceByPort(2130706433));
             Assert.IsType<UpperCommVer2>(COMDeviceManager.GetCOMDeviceByID(2));
+            Assert.Equal((int)DeviceType.USBSerial, COMDeviceManager.GetCOMDeviceByID(3).CommType);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, COMDeviceManager.HasUsedIPList);
             Assert.Equal("COM-127.0.0.1", COMDeviceManager.GetCOMDevice(2130706433).ToString());
             Assert.Equal("in", COMDeviceManager.GetRelay(2130706433, 0, 0, 0)._strDescribe);
@@ -175,6 +200,48 @@ namespace BIMS_HardwareDevice.Tests
         }
 
         [Fact]
+        public void KgwBoardPollingFollowsCloseAndOpen()
+        {
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.78"), 6000);
+            listener.Start();
+            int port = (int)UpperCommModel.IP_to_Int32("127.0.0.78");
+            UpperCommModel device = UpperCommModel.CreateUpperComm(new strUpperConfig(0, port, (int)DeviceType.NetSerial, 5, 100, "tcp", false, ConfigBaseData.GetIOModlueParam("KGW-CS I4O4")));
+            try
+            {
+                // Eight boards, so a close lands in the middle of a polling pass.
+                device.AddBoards(8, 0, 4, 4);
+                Assert.True(device.OpenCOM());
+                using (TcpClient first = listener.AcceptTcpClient())
+                {
+                    first.ReceiveTimeout = 5000;
+                    Assert.Equal(4, AnswerQueries(first, 4));
+                    // Closed and opened again at once, the boards are polled on the new connection.
+                    Task rest = Task.Run(() => AnswerQueries(first, int.MaxValue));
+                    device.CloseCOM();
+                    Assert.True(device.OpenCOM());
+                    rest.Wait();
+                }
+                using (TcpClient second = listener.AcceptTcpClient())
+                {
+                    second.ReceiveTimeout = 5000;
+                    Assert.Equal(10, AnswerQueries(second, 10));
+                    Assert.Equal(new byte[] { 1, 0, 1, 0 }, System.Array.ConvertAll(device[0]._RelayArrayInput, r => r._btStatus));
+                    // Closed while its boards are polled, it stays closed: nothing dials the board again.
+                    Task rest = Task.Run(() => AnswerQueries(second, int.MaxValue));
+                    device.CloseCOM();
+                    rest.Wait();
+                    Thread.Sleep(500);
+                    Assert.False(listener.Pending());
+                }
+            }
+            finally
+            {
+                device.Dispose();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void BitsAndPackedAddresses()
         {
             Assert.Equal(1, UpperCommModel.Bit(0x05, 0));
@@ -219,6 +286,9 @@ namespace BIMS_HardwareDevice.Tests
             Assert.Equal(0, device[0]._RelayArrayInput[23]._btStatus);
             device.Receive(new byte[] { 0xA3, 0, 2, 0x7F, 0x0D, 0x0A, 0, 0 });
             Assert.Equal(0xFF, device[0]._RelayArrayOutput[1]._btStatus);
+            // A control reply ends with CR LF at bytes 6-7: its four state bytes set outputs 0-3.
+            device.Receive(new byte[] { 0xA3, 0, 0xFF, 0x00, 0xFF, 0x00, 0x0D, 0x0A });
+            Assert.Equal(new byte[] { 1, 0, 1, 0, 0xFF, 0xFF, 0xFF, 0xFF }, System.Array.ConvertAll(device[0]._RelayArrayOutput, r => r._btStatus));
             device.Dispose();
         }
 
@@ -265,7 +335,7 @@ namespace BIMS_HardwareDevice.Tests
         public void BoardPresets()
         {
             IOModuleParam n7282 = ConfigBaseData.GetIOModlueParam(ConfigBaseData.BoardVersions[(int)BoardVersion.LW_N7282]);
-            Assert.Equal(new object[] { 6000, (byte)1, (ushort)100, (ushort)8, (ushort)116, (ushort)2 },
+            Assert.Equal(new object[] { 502, (byte)1, (ushort)100, (ushort)8, (ushort)116, (ushort)2 },
                 new object[] { n7282.device_port, n7282.slave, n7282.DI_start_address, n7282.DI_count, n7282.DO_start_address, n7282.DO_count });
             Assert.Equal(0, ConfigBaseData.GetIOModlueParam("KGW-CS I8O0").DO_count);
             Assert.Equal(0, ConfigBaseData.GetIOModlueParam("unknown").DI_count);

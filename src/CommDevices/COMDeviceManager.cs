@@ -37,13 +37,14 @@ namespace BIMS_HardwareDevice.CommDevices
         /// <returns>导入COM数量</returns>
         public static int ImportFromDefaultConfigFile()
         {
-            // One struct is reused across IDs; ReadUpperConfigByID sets _Type only when the Type
-            // attribute exists, so an entry without it keeps the type read for an earlier ID.
+            // ReadUpperConfigByID sets _Type only when the Type attribute exists, so each ID starts
+            // from a fresh struct and an entry without it reads as USBSerial (0).
             strUpperConfig result = new strUpperConfig();
             // IDs run from 0 to MAX_COM_NUM - 1, which is 0 to 5; entries with higher IDs in the
             // file are never read.
             for (int i = 0; i < ConfigBaseData.MAX_COM_NUM; ++i)
             {
+                result = new strUpperConfig();
                 // Only a 0 (CNoError) return counts; a missing ID, a missing file or a read error
                 // all leave that slot empty and the loop moves on.
                 if (0 == CommConfig.ReadUpperConfigByID(i, ref result))
@@ -170,13 +171,14 @@ namespace BIMS_HardwareDevice.CommDevices
         public static void AddCOMDevice(UpperCommModel device_com)
         {
             // Device, port and IP are registered in that order; if the ID already exists Add
-            // throws before anything is stored, but a duplicate port throws after the device is
-            // already in COMDeviceDic.
+            // throws before anything is stored, and a duplicate port takes the device out of
+            // COMDeviceDic again before it throws.
             COMDeviceDic.Add(device_com.ID, device_com);
+            if (COMPortDic.ContainsKey(device_com.CommPort)) { COMDeviceDic.Remove(device_com.ID); }
             COMPortDic.Add(device_com.CommPort, device_com.ID); 
-            // The IP text is added for every device, serial ones included, which differs from the
-            // import path where only NetSerial devices add an IP.
-            HasUsedIPList.Add(UpperCommModel.Int32_to_IP(device_com.CommPort));
+            // As in the import, only a NetSerial device's port is an IP address to record.
+            if (device_com.CommType == (int)DeviceType.NetSerial)
+                HasUsedIPList.Add(UpperCommModel.Int32_to_IP(device_com.CommPort));
         }
 
         /// <summary>
@@ -303,9 +305,9 @@ namespace BIMS_HardwareDevice.CommDevices
         public static IOModuleParam GetIOModlueParam(string BoardVersion)
         {
             IOModuleParam para = new IOModuleParam();
-            // Every model starts with COMM_TCP_PORT (6000), including the LW models that
-            // TCP_PORT_DIC lists with 502; this method does not read TCP_PORT_DIC.
-            para.device_port = COMM_TCP_PORT;
+            // The port comes from TCP_PORT_DIC (502 for the LW models, 6000 for KGW-CS); a name
+            // not listed there gets COMM_TCP_PORT (6000).
+            para.device_port = TCP_PORT_DIC.ContainsKey(BoardVersion) ? TCP_PORT_DIC[BoardVersion] : COMM_TCP_PORT;
             // The names compared here must match the BoardVersions texts; a name not listed
             // returns only the port, with the other fields at their defaults.
             if (BoardVersion.Equals("LW-N7282"))

@@ -80,6 +80,11 @@ namespace BIMS_HardwareDevice.CommDevices
                     strRelayConfig strConfig = new strRelayConfig(_CommPort, _BoardAddr, _btIOFlag, _btIndex,
                         m_strDescribe, _bStatusReverse);
                     CommConfig.SaveRelayConfig(strConfig);
+                    EventHandler handler = hEventDescribeChange;
+                    if (null != handler)
+                    {
+                        handler(this, new EventArgs());
+                    }
                 }
             }
         }
@@ -102,10 +107,12 @@ namespace BIMS_HardwareDevice.CommDevices
                     dtStatusChangeIntervalTime = DateTime.Now.Subtract(dtLastSignalTime);
                     dtLastSignalTime = DateTime.Now;
                     // Handlers run synchronously on the thread that assigns the status, here the
-                    // serial receive thread.
-                    if (null != hEventStatusChange)
+                    // serial receive thread. They are read once, so a Dispose on another thread
+                    // between the check and the call cannot leave a null handler.
+                    EventHandler handler = hEventStatusChange;
+                    if (null != handler)
                     {
-                        hEventStatusChange(this, new EventArgs());
+                        handler(this, new EventArgs());
                     }
                 }
             }

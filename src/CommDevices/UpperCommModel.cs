@@ -574,6 +574,28 @@ namespace BIMS_HardwareDevice.CommDevices
         {
             mMSComm.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
         }
+        /// <summary>
+        /// OpenCOM在启动轮询线程前调用：CloseCOM已取消但尚未结束的线程换成新线程
+        /// </summary>
+        protected void renew_worker()
+        {
+            if (null != mBackgroundWorker && mBackgroundWorker.IsBusy && mBackgroundWorker.CancellationPending)
+            {
+                mBackgroundWorker = new BackgroundWorker();
+                mBackgroundWorker.WorkerSupportsCancellation = true;
+                mBackgroundWorker.DoWork += mBackgroundWorker_DoWork;
+            }
+        }
+        /// <summary>
+        /// 板地址集合在mLockObj下的副本，供轮询线程遍历，AddBoards可同时添加板
+        /// </summary>
+        protected List<KeyValuePair<int, BoardModel>> copy_boards()
+        {
+            lock (mLockObj)
+            {
+                return new List<KeyValuePair<int, BoardModel>>(mBoardDic);
+            }
+        }
         protected void mMSComm_OnComm(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
             System.IO.Ports.SerialPort mComm = sender as System.IO.Ports.SerialPort;
@@ -617,7 +639,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 // The 10 ms sleep sets how quickly cancellation is noticed and how finely the
                 // interval is checked.
                 System.Threading.Thread.Sleep(10);
-                if (mBackgroundWorker.CancellationPending)
+                if (((BackgroundWorker)sender).CancellationPending)
                 {
                     e.Cancel = true;
                     break;
@@ -637,7 +659,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     dtLast = dtNow;
                     try
                     {
-                        foreach (KeyValuePair<int, BoardModel> kv in mBoardDic)
+                        foreach (KeyValuePair<int, BoardModel> kv in copy_boards())
                         {
                             // Boards with bEnable false are skipped.
                             if (!kv.Value.bEnable)
@@ -662,7 +684,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     {
                         System.Diagnostics.Trace.TraceError(ex.ToString());
                         // Any exception, such as the port closing, ends the loop and with it the
-                        // worker. OpenCOM restarts the worker only if it is not busy.
+                        // worker. OpenCOM starts a new worker.
                         break;
                     }
                 }

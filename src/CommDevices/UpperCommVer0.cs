@@ -26,14 +26,13 @@ namespace BIMS_HardwareDevice.CommDevices
                 WorkerSupportsCancellation = true
             };
             mBackgroundWorker.DoWork += new DoWorkEventHandler(mBackgroundWorker_DoWork);
+            // This buffer is allocated before the port may be opened, so a reply that arrives at
+            // once finds it. Parsing relies on it holding at least 8 entries.
+            mAnalyzeData = new long[32];
             if (IsAutoOpenCOM)
             {
                 OpenCOM();
             }
-
-            // This buffer is allocated after the port may already be open. Parsing relies on it
-            // holding at least 8 entries.
-            mAnalyzeData = new long[32];
         }
 
         public UpperCommVer0(strUpperConfig config) : base(config, 8, 8)
@@ -44,12 +43,11 @@ namespace BIMS_HardwareDevice.CommDevices
                 WorkerSupportsCancellation = true
             };
             mBackgroundWorker.DoWork += new DoWorkEventHandler(mBackgroundWorker_DoWork);
+            mAnalyzeData = new long[32];
             if (IsAutoOpenCOM)
             {
                 OpenCOM();
             }
-
-            mAnalyzeData = new long[32];
         }
 
         #region Property
@@ -114,13 +112,12 @@ namespace BIMS_HardwareDevice.CommDevices
                     //创建组件
                     mMSComm = new System.IO.Ports.SerialPort();
                     init_com_param();
+                    // The receive handler is attached even when the port does not exist yet, so a
+                    // port plugged in later and opened through OpenCOM still parses its replies.
+                    mMSComm.DataReceived += new SerialDataReceivedEventHandler(mMSComm_OnComm);
                     string[] port_Names = System.IO.Ports.SerialPort.GetPortNames();
-                    // The receive handler is attached only if the port name exists now. A port
-                    // that appears later never gets a handler unless the object is recreated.
                     if (port_Names.Length > 0 && port_Names.Contains(mMSComm.PortName))
                     {
-                        mMSComm.DataReceived += new SerialDataReceivedEventHandler(mMSComm_OnComm);
-
                         return true;
                     }
                     else
@@ -179,6 +176,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     // an exception occurred.
                     if (mMSComm.IsOpen)
                     {
+                        renew_worker();
                         if (mBackgroundWorker != null)
                         {
                             if (!mBackgroundWorker.IsBusy)

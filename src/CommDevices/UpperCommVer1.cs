@@ -130,6 +130,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     //打开串口监听线程
                     if (mMSComm.IsOpen)
                     {
+                        renew_worker();
                         if (mBackgroundWorker != null && !mBackgroundWorker.IsBusy)
                         {
                             mBackgroundWorker.RunWorkerAsync();
@@ -215,7 +216,7 @@ namespace BIMS_HardwareDevice.CommDevices
             else if (0xA3 == data_receive[0]) //继电器输出8路驱动，主动查询继电器输出状态返回数据帧   继电器输出8路驱动，主动控制继电器输出状态返回数据帧
             {
                 // When CR LF sits at bytes 4..5, this is a 6-byte single-relay reply. When it sits
-                // at 6..7 instead, it is the control reply that carries the states of all outputs.
+                // at 6..7 instead, it is the control reply that carries several output states.
                 if (0x0D == data_receive[4] && 0x0A == data_receive[5])
                 {
                     iRelayIndex = data_receive[2];
@@ -237,10 +238,10 @@ namespace BIMS_HardwareDevice.CommDevices
                     }
                 }else if (0x0D==data_receive[6] && 0x0A == data_receive[7] ) //继电器输出控制返回数据帧
                 {
-                    // Output states begin at byte 2, one byte per relay. With 8 outputs this reads
-                    // bytes 2..9, so the receive buffer must be at least 10 bytes long.
+                    // Output states begin at byte 2, one byte per relay, and end before the CR LF
+                    // at byte 6, so this frame carries the states of the first four outputs.
                     int nFrameBase = 2;
-                    for (int i = 0; i < mBoardDic[0]._iRelayArrayNumOutput; i++)
+                    for (int i = 0; i < mBoardDic[0]._iRelayArrayNumOutput && i + nFrameBase < 6; i++)
                     {
                         byte btRelayStatus = data_receive[i+ nFrameBase];
                         if (0x00 == btRelayStatus)

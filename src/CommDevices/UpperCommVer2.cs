@@ -141,6 +141,8 @@ namespace BIMS_HardwareDevice.CommDevices
                         return false;
                     }
 
+                    if (null != master) master.Dispose();
+                    if (null != client) client.Close();
                     client = new TcpClient(serverIP, server_Port);
                     // 500 is passed as the socket stream timeout, so a silent collector makes the
                     // read throw and sends the worker into reconnect.
@@ -160,6 +162,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     //打开串口监听线程
                     if (isOpen )
                     {
+                        renew_worker();
                         if (mBackgroundWorker != null && !mBackgroundWorker.IsBusy)
                         {
                             mBackgroundWorker.RunWorkerAsync();
@@ -259,7 +262,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 
                 // The loop stops on cancel, or when isOpen has been cleared by CloseCOM, which is
                 // how a reconnect ends the old worker.
-                if (!isOpen || mBackgroundWorker.CancellationPending)
+                if (!isOpen || ((System.ComponentModel.BackgroundWorker)sender).CancellationPending)
                 {
                     e.Cancel = true;
                     break;
@@ -277,7 +280,7 @@ namespace BIMS_HardwareDevice.CommDevices
 
                         try
                         {
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {
@@ -286,6 +289,8 @@ namespace BIMS_HardwareDevice.CommDevices
 
                                 lock(mLockObj)
                                 {
+                                    // Closed meanwhile: end the pass, no reconnect.
+                                    if (!isOpen) break;
                                     if (reconnectTimes > 0)
                                     {
                                         Trace.TraceError(">>>>已经出现过一次ModbusException异常");
@@ -323,7 +328,7 @@ namespace BIMS_HardwareDevice.CommDevices
                             flag = 1;
                             Task.Factory.StartNew(() => this.autoReConnectThread());
 
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {
@@ -354,7 +359,7 @@ namespace BIMS_HardwareDevice.CommDevices
                             flag = 1;
                             Task.Factory.StartNew(() => this.autoReConnectThread());
 
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {

@@ -130,6 +130,8 @@ namespace BIMS_HardwareDevice.CommDevices
                         return false;
                     }
 
+                    if (null != client) client.Close();
+                    if (null != stream) stream.Close();
                     // The stream reads and writes with a 2 s timeout, so a collector that does not
                     // answer makes Read throw an IOException, which the catch below turns into a
                     // reconnect.
@@ -153,6 +155,7 @@ namespace BIMS_HardwareDevice.CommDevices
                     //打开串口监听线程
                     if (isOpen )
                     {
+                        renew_worker();
                         if (mBackgroundWorker != null && !mBackgroundWorker.IsBusy)
                         {
                             mBackgroundWorker.RunWorkerAsync();
@@ -273,7 +276,7 @@ namespace BIMS_HardwareDevice.CommDevices
             {
                 // Unlike the Modbus version, this loop has no idle sleep, so it spins between
                 // polls until PollingInterval has passed.
-                if (!isOpen || mBackgroundWorker.CancellationPending)
+                if (!isOpen || ((System.ComponentModel.BackgroundWorker)sender).CancellationPending)
                 {
                     e.Cancel = true;
                     break;
@@ -289,7 +292,7 @@ namespace BIMS_HardwareDevice.CommDevices
 
                         try
                         {
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {
@@ -298,6 +301,8 @@ namespace BIMS_HardwareDevice.CommDevices
 
                                 lock(mLockObj)
                                 {
+                                    // Closed meanwhile: end the pass, no reconnect.
+                                    if (!isOpen) break;
                                     set_command_query(mDataBuff_Command, board.Value._Addr, (byte)0);
                                     // mDataBuff_Command is written in full, so it must be exactly
                                     // 8 bytes long for the collector to read a single frame.
@@ -350,7 +355,7 @@ namespace BIMS_HardwareDevice.CommDevices
                             flag = 1;
                             Task.Factory.StartNew(() => this.autoReConnectThread());
 
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {
@@ -381,7 +386,7 @@ namespace BIMS_HardwareDevice.CommDevices
                             flag = 1;
                             Task.Factory.StartNew(() => this.autoReConnectThread());
 
-                            foreach (KeyValuePair<int, BoardModel> board in mBoardDic)
+                            foreach (KeyValuePair<int, BoardModel> board in copy_boards())
                             {
                                 if (!board.Value.bEnable)
                                 {
