@@ -49,6 +49,7 @@ namespace BIMS_HardwareDevice.Tests
             Assert.True(DataExchangeService.AddDSModel("gate", "InsideScreen", "127.0.0.11", 40010));
             Assert.True(DataExchangeService.AddDSModel("gate", "PiPad2", "127.0.0.12", 40011, 1));
             Assert.False(DataExchangeService.AddDSModel("gate", "CardReader", "127.0.0.11", 40010));
+            Assert.False(DataExchangeService.AddDSModel("gate", "InsideScreen", "127.0.0.15", 40010));
             Assert.False(DataExchangeService.AddDSModel("none", "CardReader", "127.0.0.13", 40010));
             Assert.IsType<DS_InsideScreen>(DataExchangeService.GetDSModel("127.0.0.11"));
             Assert.IsType<DS_PiPad>(DataExchangeService.GetDSModel("gate", "PiPad2"));
@@ -120,6 +121,8 @@ namespace BIMS_HardwareDevice.Tests
             var panel = new TcpListener(IPAddress.Loopback, 0);
             panel.Start();
             var received = new BlockingCollection<string>();
+            var states = new BlockingCollection<int>();
+            DataExchangeService.Proc_DSConnectStateChange onState = (group, name, ip, state) => states.Add(state);
             try
             {
                 DSModel pad = ConnectPad(panel, received);
@@ -127,8 +130,10 @@ namespace BIMS_HardwareDevice.Tests
                 using (var lines = new StreamReader(device.GetStream()))
                 {
                     device.ReceiveTimeout = 5000;
-                    pad.SendData(DS_InsideScreen.strFormatNotifyText("hello", 0, 0, 5));
-                    Assert.Equal("NetCtr_ScreenPrint hello 0 0 5", lines.ReadLine());
+                    pad.SendData(DS_InsideScreen.strFormatNotifyText("open at 10:30", 0, 0, 5));
+                    Assert.Equal("NetCtr_ScreenPrint open at 10:30 0 0 5", lines.ReadLine());
+                    // A card reader setting makes no SDK call.
+                    pad.SendData(DS_CardReader.strFormatCardReaderSetWorkIDAutoReSendCmd("X"));
                     DataExchangeService.setPipadOutSideScreenStaticText("ad", "13800000000");
                     Assert.Equal("NetCtr_ScreenTextAndTel 0 13800000000 ad 100", lines.ReadLine());
 
@@ -138,13 +143,21 @@ namespace BIMS_HardwareDevice.Tests
                     Assert.Equal(CardText, message);
                     Assert.Equal("NetCtr_ScreenFeadBack 0 10", lines.ReadLine());
 
+                    // Both handlers of the connect state hear of the logout.
+                    DataExchangeService.Event_DSConnectStateChange += onState;
+                    DataExchangeService.Event_DSConnectStateChange += onState;
                     DataExchangeService.disConnectOneDevice(pad);
                     Assert.Equal(-1, pad.iDevicesID);
                     Assert.Null(lines.ReadLine());
+                    int state;
+                    Assert.True(states.TryTake(out state, 5000) && states.TryTake(out state, 5000));
+                    Assert.Equal(0, state);
                 }
             }
             finally
             {
+                DataExchangeService.Event_DSConnectStateChange -= onState;
+                DataExchangeService.Event_DSConnectStateChange -= onState;
                 DataExchangeService.RemoveDSGroup("pads");
                 panel.Stop();
                 ConfigManager.PiPadSDKVersionFlag = 0;

@@ -71,10 +71,10 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             if (null != Event_DSConnectStateChange)
             {
-                // BeginInvoke runs the handlers on a thread-pool thread, so the caller does not
-                // wait. A multicast delegate with more than one handler throws here, because async
-                // invoke needs exactly one target.
-                Event_DSConnectStateChange.BeginInvoke(groupName, dsName, dsIP, dsState, null, null);
+                // BeginInvoke runs the handlers on thread-pool threads, so the caller does not
+                // wait. Async invoke needs exactly one target, so each handler is invoked alone.
+                foreach (Proc_DSConnectStateChange handler in Event_DSConnectStateChange.GetInvocationList())
+                    handler.BeginInvoke(groupName, dsName, dsIP, dsState, null, null);
             }
         }
         #endregion
@@ -86,9 +86,9 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             if (null != Event_DSWorkStateChange)
             { 
-                // This is async for the same reason as above and has the same single-handler
-                // limit.
-                Event_DSWorkStateChange.BeginInvoke(groupName, dsName, dsIP, dsState, null, null);
+                // This is async for the same reason as above, one handler at a time.
+                foreach (Proc_DSWorkStateChange handler in Event_DSWorkStateChange.GetInvocationList())
+                    handler.BeginInvoke(groupName, dsName, dsIP, dsState, null, null);
             }
         }
         #endregion
@@ -152,6 +152,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
                 catch(SocketException ex)
                 {
                     Trace.TraceError(ex.Message);
+                    socketWatch.Close();
                     return -1;
                 }
                 // The backlog of 100 sets how many pending connections can queue before
@@ -184,12 +185,15 @@ namespace BIMS_HardwareDevice.TerminalDevice
                 socketWatch.Close();
             }
 
-            // bInit is not reset here, so a later CreateTcpServer call returns 0 without listening
-            // again.
+            // bInit is reset, so a later CreateTcpServer call listens again.
+            bInit = false;
             lock (mLockObj)
             {
                 if (null != Dic_DSModelGroups)
                 {
+                    // Each device's receive thread is stopped and its socket closed first.
+                    foreach (Dictionary<string, TerminalDevice.DeviceSockets.DSModel> dicGroup in Dic_DSModelGroups.Values)
+                        foreach (TerminalDevice.DeviceSockets.DSModel dsModel in dicGroup.Values) { dsModel.Dispose(); }
                     Dic_DSModelGroups.Clear();
                 }
                 if (null != Dic_DSModelInfo)
@@ -250,9 +254,8 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             lock (mLockObj)
             {
-                // The IP must be unique across all groups, and the group must already exist
-                // through AddDSGroup. A duplicate name within the group leaves the existing model
-                // in place but still records the IP, so two IPs can point at one model.
+                // The IP must be unique across all groups, the group must already exist
+                // through AddDSGroup, and the name must be new within the group.
                 if (Dic_DSModelInfo.ContainsKey(dsIP))
                 {
                     Trace.TraceWarning("添加终端设备失败：设备(IP={0})重复", dsIP);
@@ -261,6 +264,11 @@ namespace BIMS_HardwareDevice.TerminalDevice
                 if (!Dic_DSModelGroups.ContainsKey(groupName))
                 {
                     Trace.TraceWarning("添加终端设备失败：指定的设备组(NAME={0})不存在", groupName);
+                    return false;
+                }
+                if (Dic_DSModelGroups[groupName].ContainsKey(dsName))
+                {
+                    Trace.TraceWarning("添加终端设备失败：设备(NAME={0})重复", dsName);
                     return false;
                 }
 
@@ -477,46 +485,55 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             while (true)  //持续不断的监听
             {
-                // Accept blocks. Connections from IPs that are not registered are closed at once,
-                // and only the IP is matched, not the port.
-                Socket SocketConnect = socketWatch.Accept();
-
-                IPEndPoint endpoint = (IPEndPoint)SocketConnect.RemoteEndPoint;
-                string ip = endpoint.Address.ToString();
-
-                lock (mLockObj)
+                try
                 {
-                    if (Dic_DSModelInfo.ContainsKey(ip))
+                    // Accept blocks. Connections from IPs that are not registered are closed at once,
+                    // and only the IP is matched, not the port.
+                    Socket SocketConnect = socketWatch.Accept();
+
+                    IPEndPoint endpoint = (IPEndPoint)SocketConnect.RemoteEndPoint;
+                    string ip = endpoint.Address.ToString();
+
+                    lock (mLockObj)
                     {
-                        Dic_DSModelInfo[ip]._state = 1;
-
-                        DSModelInfo modelinfo = Dic_DSModelInfo[ip];
-                        Dictionary<string, TerminalDevice.DeviceSockets.DSModel> dicGroup = Dic_DSModelGroups[modelinfo._group];
-                        TerminalDevice.DeviceSockets.DSModel dsModel = dicGroup[modelinfo._name];
-                        
-                        // The device gets the new socket and receive thread before the initial
-                        // command is sent, so a reply is not lost.
-                        dsModel.UpdateSocket(SocketConnect);
-                        dsModel.StartReceiveThread();
-
-                        dsModel.SendData(TerminalDevice.DeviceSockets.DS_CardReader.strFormatCardReaderCmd("ACFCF0020000F2"));
-
-                        modelinfo._state = dsModel.iState;
-                        modelinfo._workState = dsModel.iWorkState;
-
-                        modelinfo._lastconnecttime = DateTime.Now;
-
-                        if (null != Event_DSConnectStateChange)
+                        if (Dic_DSModelInfo.ContainsKey(ip))
                         {
-                            // This is raised synchronously under mLockObj, unlike
-                            // TargiConnectStateChangeEvent.
-                            Event_DSConnectStateChange(modelinfo._group, modelinfo._name, modelinfo._ip, modelinfo._state);
+                            Dic_DSModelInfo[ip]._state = 1;
+
+                            DSModelInfo modelinfo = Dic_DSModelInfo[ip];
+                            Dictionary<string, TerminalDevice.DeviceSockets.DSModel> dicGroup = Dic_DSModelGroups[modelinfo._group];
+                            TerminalDevice.DeviceSockets.DSModel dsModel = dicGroup[modelinfo._name];
+                        
+                            // The device gets the new socket and receive thread before the initial
+                            // command is sent, so a reply is not lost.
+                            dsModel.UpdateSocket(SocketConnect);
+                            dsModel.StartReceiveThread();
+
+                            dsModel.SendData(TerminalDevice.DeviceSockets.DS_CardReader.strFormatCardReaderCmd("ACFCF0020000F2"));
+
+                            modelinfo._state = dsModel.iState;
+                            modelinfo._workState = dsModel.iWorkState;
+
+                            modelinfo._lastconnecttime = DateTime.Now;
+
+                            if (null != Event_DSConnectStateChange)
+                            {
+                                // This is raised synchronously under mLockObj, unlike
+                                // TargiConnectStateChangeEvent.
+                                Event_DSConnectStateChange(modelinfo._group, modelinfo._name, modelinfo._ip, modelinfo._state);
+                            }
+                        }
+                        else
+                        {
+                            SocketConnect.Close();
                         }
                     }
-                    else
-                    {
-                        SocketConnect.Close();
-                    }
+                }
+                catch (Exception ex)
+                {
+                    // A failure with one connection is logged, and the next one is accepted;
+                    // Close ends this thread with Abort.
+                    Trace.TraceError(ex.ToString());
                 }
             }
         }
@@ -577,6 +594,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
                     {
                         //终端定时复位之后有可能造成连接断开，来不及响应
                         tcpClient = new TcpClient(ipep.Address.ToString(), ipep.Port);
+                        tcpClient.Close();
                     }
                     catch (Exception ex)
                     {
@@ -646,9 +664,8 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             try
             {
-                // GetDSModel takes mLockObj for each entry, but the loop itself runs over
-                // Dic_DSModelInfo without the lock. A concurrent add or remove makes the
-                // enumerator throw, which the catch below logs.
+                // The loop holds mLockObj, so a concurrent add or remove waits for it.
+                lock (mLockObj)
                 foreach (var di in Dic_DSModelInfo)
                 {
                     BIMS_HardwareDevice.TerminalDevice.DeviceSockets.DSModel dsModel = GetDSModel(di.Key);
@@ -678,6 +695,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
             mPipadOutsideScreenMonitorPhone = monitor_tel;
             try
             {
+                lock (mLockObj)
                 foreach (var di in Dic_DSModelInfo)
                 {
                     BIMS_HardwareDevice.TerminalDevice.DeviceSockets.DSModel dsModel = GetDSModel(di.Key);
@@ -704,6 +722,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
         {
             try
             {
+                lock (mLockObj)
                 foreach (var di in Dic_DSModelInfo)
                 {
                     BIMS_HardwareDevice.TerminalDevice.DeviceSockets.DSModel dsModel = GetDSModel(di.Key);

@@ -183,7 +183,9 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
         #region 释放接口
         public void Dispose()
         {
+            // UpdateEndpoint stops the receive thread and closes the socket.
             UpdateEndpoint(m_ip, m_port);
+            m_event_stopReceiveThread.Close();
         }
         #endregion
         #region 功能方法
@@ -888,11 +890,11 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
                             }
                             break;
                         case 2:
-                            // This reads "Name:x;Date:y" as built under beginWork. A name or date
-                            // that contains ';' or ':' shifts the split, and the wrong text is
-                            // sent.
-                            string[] nameBeginWork = m_lastInsideScreenBeginWorkInfo.Split(';')[0].Split(':');
-                            if (0 != PiPadAPI.NetCtr_ScreenWorker_in(m_lastDevice_id, nameBeginWork[1], m_lastInsideScreenBeginWorkInfo.Split(';')[1].Split(':')[1]))
+                            // This reads "Name:x;Date:y" as built under beginWork. Only the first ':'
+                            // of each part splits, so a clock time stays whole; a name or date
+                            // that contains ';' shifts the split, and the wrong text is sent.
+                            string[] nameBeginWork = m_lastInsideScreenBeginWorkInfo.Split(';')[0].Split(new char[] { ':' }, 2);
+                            if (0 != PiPadAPI.NetCtr_ScreenWorker_in(m_lastDevice_id, nameBeginWork[1], m_lastInsideScreenBeginWorkInfo.Split(';')[1].Split(new char[] { ':' }, 2)[1]))
                                 System.Diagnostics.Trace.TraceError(DataExchangeService.logHeader + "发送上岗/换岗通知失败");
                             break;
                         case 3:
@@ -1000,12 +1002,12 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
         {
             // Messages have the form "Group/command:args". Only the first '/' and ':' split the
             // message into its parts. A message with no '/' returns null, so nothing is sent.
-            string[] msgItems = msg.Split('/');             //按照功能分段
+            string[] msgItems = msg.Split(new char[] { '/' }, 2);             //按照功能分段
             if (msgItems == null || msgItems.Length < 2) { return null; }
             if (string.Equals(msgItems[0], "InsideScreen"))
             {
                 string msg_s = "Device:InsideScreen;Length:2;";
-                string[] itemSetting = msgItems[1].Split(':');  //InsideScreen的通讯命令
+                string[] itemSetting = msgItems[1].Split(new char[] { ':' }, 2);  //InsideScreen的通讯命令
                 if (itemSetting == null || itemSetting.Length < 2) { return null; }
                 if (string.Equals(itemSetting[0], "notify"))
                 {
@@ -1062,8 +1064,8 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
                 }
                 else if (string.Equals(itemSetting[0], "setCmd"))
                 {
-                    // setCmd leaves m_lastSendType unchanged, so under the new SDK it repeats
-                    // whichever send the previous message set up.
+                    // setCmd sets type 6, which makes no SDK call.
+                    m_lastSendType = 6;
                     string original_strText = string.Format("Device:CardReader;Time:{0};", ConfigManager.iWorkIDAutoReSendSeconds);
                     return original_strText;
                 }
