@@ -48,9 +48,10 @@ namespace BIMS_HardwareDevice.ModbusBase
 				}
 				catch (System.IO.IOException e)
 				{
-					// An I/O error ends the polling thread; any other exception is logged and the
-					// next poll follows.
+					// An I/O error ends the polling thread and closes the port; any other exception
+					// is logged and the next poll follows.
 					Console.WriteLine("SocketException: {0}", e);
+					Disposer.Dispose(master);
 					return;
 				}
 				catch (Exception e)

@@ -93,9 +93,10 @@ namespace BIMS_HardwareDevice.ModbusBase
 				}
 				catch (System.IO.IOException e)
 				{
-					// An I/O error ends this client's thread; any other exception is logged and
-					// polling goes on.
+					// An I/O error ends this client's thread and closes its connection; any other
+					// exception is logged and polling goes on.
 					Console.WriteLine("SocketException: {0}", e);
+					Disposer.Dispose(master);
 					return;
 				}
 				catch (Exception e)

@@ -8,14 +8,23 @@ namespace BIMS_HardwareDevice.ModbusBase
         public static TcpClient ConnectWithTimeout(string host, int port, int timeout)
         {
             TcpClient client = new TcpClient();
-            IAsyncResult result = client.BeginConnect(host, port, null, null);
-            // Timeout is in milliseconds, e.g. 3000 waits up to 3 s.
-            if (!result.AsyncWaitHandle.WaitOne(timeout, true))
-                Thrower.Throw("Timeout connecting to {0}:{1}", host, port);
-            // Rethrows a connect failure, such as a refused connection, that finished inside the
-            // timeout.
-            client.EndConnect(result);
-            return client;
+            try
+            {
+                IAsyncResult result = client.BeginConnect(host, port, null, null);
+                // Timeout is in milliseconds, e.g. 3000 waits up to 3 s.
+                if (!result.AsyncWaitHandle.WaitOne(timeout, true))
+                    Thrower.Throw("Timeout connecting to {0}:{1}", host, port);
+                // Rethrows a connect failure, such as a refused connection, that finished inside
+                // the timeout.
+                client.EndConnect(result);
+                return client;
+            }
+            catch (Exception)
+            {
+                // The client is closed before the failure is passed on.
+                Disposer.Dispose(client);
+                throw;
+            }
         }
     }
 
