@@ -308,11 +308,13 @@ namespace BIMS_HardwareDevice.CommDevices
                                     // 8 bytes long for the collector to read a single frame.
                                     stream.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);
 
-                                    // Byte 0 is cleared first so that a short or empty read cannot
-                                    // pass the 0x22 header check with leftover data. nCount itself
-                                    // is not checked.
+                                    // The reply is read until its 8 bytes are in, so no leftover
+                                    // bytes are decoded; a connection closed by the collector throws,
+                                    // and the catch below reconnects.
                                     mDataBuff_Receive[0] = 0x00;
-                                    int nCount = stream.Read(mDataBuff_Receive, 0, 8);
+                                    int nCount = 0, nRead;
+                                    while (nCount < 8 && (nRead = stream.Read(mDataBuff_Receive, nCount, 8 - nCount)) > 0) nCount += nRead;
+                                    if (nCount < 8) throw new System.IO.IOException("Connection closed by the collector");
 
                                     // A reply is accepted only with header 0x22 and a byte 7 that
                                     // equals the low byte of the sum of bytes 0..6. Otherwise the
