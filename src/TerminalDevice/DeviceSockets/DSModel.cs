@@ -18,7 +18,7 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
 
         //通知设备消息接收事件
         public delegate void Proc_ReceiveData(string group_name, string device_name, string device_ip, string parse_message);
-        private Proc_ReceiveData ao = null;
+        private Proc_ReceiveData m_proc_receiveData = null;
 
 
         public event Proc_ReceiveData Event_ReceiveData
@@ -26,26 +26,24 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
             add
             {
                 // The add and remove accessors retry a compare-exchange until no other thread has
-                // changed ao in between, so concurrent subscriptions are not lost.
-                Proc_ReceiveData tmp = ao;
-                Proc_ReceiveData tmp2;
+                // changed m_proc_receiveData in between, so concurrent subscriptions are not lost.
+                Proc_ReceiveData current = m_proc_receiveData;
+                Proc_ReceiveData expected;
                 do
                 {
-                    tmp2 = tmp;
-                    Proc_ReceiveData tmp3 = (Proc_ReceiveData)Delegate.Combine(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref ao, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    expected = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref m_proc_receiveData, (Proc_ReceiveData)Delegate.Combine(expected, value), expected);
+                } while ((object)current != (object)expected);
             }
             remove
             {
-                Proc_ReceiveData tmp = ao;
-                Proc_ReceiveData tmp2;
+                Proc_ReceiveData current = m_proc_receiveData;
+                Proc_ReceiveData expected;
                 do
                 {
-                    tmp2 = tmp;
-                    Proc_ReceiveData tmp3 = (Proc_ReceiveData)Delegate.Remove(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref ao, tmp3, tmp2);
-                } while ((object)tmp != (object)tmp2);
+                    expected = current;
+                    current = System.Threading.Interlocked.CompareExchange(ref m_proc_receiveData, (Proc_ReceiveData)Delegate.Remove(expected, value), expected);
+                } while ((object)current != (object)expected);
             }
         }
         #endregion
@@ -54,9 +52,9 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
           
             // The handler is invoked with the device's group, name and IP. When there are no
             // subscribers, nothing happens.
-            if (null != ao)
+            if (null != m_proc_receiveData)
             {
-                ao(m_group, m_name, m_ip, msg);
+                m_proc_receiveData(m_group, m_name, m_ip, msg);
             }
       
         }
@@ -531,9 +529,9 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
                         {
                             if (!string.IsNullOrEmpty(msg_parse))
                             {
-                                if (null != ao)
+                                if (null != m_proc_receiveData)
                                 {
-                                    ao(m_group, m_name, m_ip, msg_parse);
+                                    m_proc_receiveData(m_group, m_name, m_ip, msg_parse);
                                 }
                             }
                             end_receive();
@@ -665,21 +663,19 @@ namespace BIMS_HardwareDevice.TerminalDevice.DeviceSockets
                 string[] msg_items = msg.Split(';');            //按功能分段
                 if (msg_items.Length < 2) { return false; }
                 string[] item_device = msg_items[0].Split(':');
-                string a_0 = item_device[0];
                 string[] item_serial = msg_items[1].Split(':');
-                string c_0 = item_serial[0];
-                if (a_0.Equals("Msg"))
+                if (item_device[0].Equals("Msg"))
                 {
                     if (item_device.Length < 3) { return false; }
-                    string a_0_2 = item_device[2];
+                    string cardCode = item_device[2];
                     // A reply under 28 characters, or the listed code, counts as no card.
                     // Otherwise the 20 characters from offset 8 are the card ID.
-                    if (a_0_2.Equals("ACFB00010001") || a_0_2.Length < 28)
+                    if (cardCode.Equals("ACFB00010001") || cardCode.Length < 28)
                         parseMsg = "CardID=EmptyCardID";
                     else
-                        parseMsg = "CardID=" + a_0_2.Substring(8, 20);
+                        parseMsg = "CardID=" + cardCode.Substring(8, 20);
                 }
-                if (c_0.Equals("Serial"))
+                if (item_serial[0].Equals("Serial"))
                 {
                     if (item_serial.Length < 2) { return false; }
                     // The Serial part is appended even when there is no Msg part. In that case the
