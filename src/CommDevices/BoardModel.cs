@@ -95,7 +95,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 // in GetRelay.
                 _RelayArrayInput = new RelayModel[_iRelayArrayNumInput];
                 for (int j = 0; j < _iRelayArrayNumInput; j++)
-                    _RelayArrayInput[j] = new RelayModel(comm_port, addr, (byte)j, (byte)0);
+                    _RelayArrayInput[j] = new RelayModel(comm_port, addr, (byte)j, 0);
             }
 
             if (_iRelayArrayNumOutput > 0)
@@ -104,7 +104,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 // are told apart only by direction.
                 _RelayArrayOutput = new RelayModel[_iRelayArrayNumOutput];
                 for (int j = 0; j < _iRelayArrayNumOutput; j++)
-                    _RelayArrayOutput[j] = new RelayModel(comm_port, addr, (byte)j, (byte)1);
+                    _RelayArrayOutput[j] = new RelayModel(comm_port, addr, (byte)j, 1);
             }
 
             // New boards start enabled, matching the DefaultValue attribute.
@@ -142,7 +142,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 {
                     _RelayArrayInput = new RelayModel[_iRelayArrayNumInput];
                     for (int j = 0; j < _iRelayArrayNumInput; j++)
-                        _RelayArrayInput[j] = new RelayModel(comm_port, addr, (byte)j, (byte)0);
+                        _RelayArrayInput[j] = new RelayModel(comm_port, addr, (byte)j, 0);
                 }
 
                 _iRelayArrayNumOutput = str._iDevNumOut;
@@ -150,7 +150,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 {
                     _RelayArrayOutput = new RelayModel[_iRelayArrayNumOutput];
                     for (int j = 0; j < _iRelayArrayNumOutput; j++)
-                        _RelayArrayOutput[j] = new RelayModel(comm_port, addr, (byte)j, (byte)1);
+                        _RelayArrayOutput[j] = new RelayModel(comm_port, addr, (byte)j, 1);
                 }
             }
             bEnable = true;

@@ -94,7 +94,7 @@ namespace BIMS_HardwareDevice.CommDevices
             // index above 7 overflows itemp and throws.
             int[] itemp = new int[8];
 
-            int num0 = (int)data0;
+            int num0 = data0;
 
             for (int j = 0; j <= index; j++)
             {
@@ -464,9 +464,7 @@ namespace BIMS_HardwareDevice.CommDevices
             int num_add = 0;
             lock (mLockObj)
             {
-                int i_remain, i_add;
-                i_remain = 0;
-                i_add = addr_start;
+                int i_add = addr_start;
                 // Addresses are scanned upward from addr_start. Occupied addresses are skipped
                 // without counting, and the scan stops at address 16 or once 16 boards exist. The
                 // return value can therefore be less than num_boards.
@@ -485,7 +483,6 @@ namespace BIMS_HardwareDevice.CommDevices
                         mBoardDic.Add(i_add, new BoardModel(m_iCommPort, i_add, ID_VER));
                         num_add++;
                     }
-                    i_remain++;
                     i_add++;
                 }
             }
@@ -497,9 +494,7 @@ namespace BIMS_HardwareDevice.CommDevices
             int num_add = 0;
             lock (mLockObj)
             {
-                int i_remain, i_add;
-                i_remain = 0;
-                i_add = addr_start;
+                int i_add = addr_start;
                 while (num_add < num_boards)
                 {
                     if (i_add >= 16)
@@ -515,7 +510,6 @@ namespace BIMS_HardwareDevice.CommDevices
                         mBoardDic.Add(i_add, new BoardModel(m_iCommPort, i_add, num_relay_in, num_relay_out,ID_VER));
                         num_add++;
                     }
-                    i_remain++;
                     i_add++;
                 }
             }

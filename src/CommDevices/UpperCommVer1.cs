@@ -271,7 +271,7 @@ namespace BIMS_HardwareDevice.CommDevices
             // The board address is reduced modulo 16, so addresses 1 and 17 go out as the same
             // byte.
             data_command[2] = (byte)(addr_board % 0x10); //板卡序号
-            data_command[3] = (byte)(index_relay); //继电器序号
+            data_command[3] = index_relay; //继电器序号
             data_command[4] = 0x0D;
             data_command[5] = 0x0A;
         }
@@ -281,9 +281,9 @@ namespace BIMS_HardwareDevice.CommDevices
             data_command[0] = 0x3A;
             data_command[1] = 0x88;
             data_command[2] = (byte)(addr_board % 0x10); //板卡序号
-            data_command[3] = (byte)(index_relay); //继电器序号
+            data_command[3] = index_relay; //继电器序号
             // The status byte is sent as given; 0x00 means off and 0xFF means on.
-            data_command[4] = (byte)(status_relay); //继电器状态 00关闭 FF打开
+            data_command[4] = status_relay; //继电器状态 00关闭 FF打开
             data_command[5] = 0x0D;
             data_command[6] = 0x0A;
         }

@@ -303,7 +303,7 @@ namespace BIMS_HardwareDevice.CommDevices
                                 {
                                     // Closed meanwhile: end the pass, no reconnect.
                                     if (!isOpen) break;
-                                    set_command_query(mDataBuff_Command, board.Value._Addr, (byte)0);
+                                    set_command_query(mDataBuff_Command, board.Value._Addr, 0);
                                     // mDataBuff_Command is written in full, so it must be exactly
                                     // 8 bytes long for the collector to read a single frame.
                                     stream.Write(mDataBuff_Command, 0, mDataBuff_Command.Length);

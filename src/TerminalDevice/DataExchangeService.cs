@@ -144,7 +144,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
             {
                 socketWatch = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-                IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(BIMS_RuntimeObject.ConfigManager.IP_TerminalService), (int)BIMS_RuntimeObject.ConfigManager.Port_TerminalService);
+                IPEndPoint endpoint = new IPEndPoint(IPAddress.Parse(BIMS_RuntimeObject.ConfigManager.IP_TerminalService), BIMS_RuntimeObject.ConfigManager.Port_TerminalService);
                 try
                 {
                     socketWatch.Bind(endpoint);
@@ -831,8 +831,7 @@ namespace BIMS_HardwareDevice.TerminalDevice
                 {
                     // A ping with a 120 timeout is tried first, so unreachable devices skip the
                     // login call.
-                    bool binpping = NetBaseHelper.PingIP(ds.strIP, 120);
-                    if (!binpping)
+                    if (!NetBaseHelper.PingIP(ds.strIP, 120))
                     {
                         Trace.TraceError(logHeader + "ip=" + ds.strIP + "尝试Ping失败;");
                         return;
