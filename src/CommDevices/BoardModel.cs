@@ -79,9 +79,9 @@ namespace BIMS_HardwareDevice.CommDevices
             _VerID = id_ver;
             // Counts above 32 are cut to 32, e.g. 40 becomes 32. The saved config gets the clamped
             // count, not the requested one.
-            _iRelayArrayNumInput = (num_relay_input > 32) ? 32 : num_relay_input;
+            _iRelayArrayNumInput = (num_relay_input > ConfigBaseData.MAX_RELAY_NUM) ? ConfigBaseData.MAX_RELAY_NUM : num_relay_input;
             _RelayArrayInput = null;
-            _iRelayArrayNumOutput = (num_relay_output > 32) ? 32 : num_relay_output; 
+            _iRelayArrayNumOutput = (num_relay_output > ConfigBaseData.MAX_RELAY_NUM) ? ConfigBaseData.MAX_RELAY_NUM : num_relay_output; 
             _RelayArrayOutput = null;
 
             // The config is saved before any relay objects exist.

@@ -425,7 +425,7 @@ namespace BIMS_HardwareDevice.CommDevices
             strBoardConfig strBnCfg = new strBoardConfig();
             // Only addresses 0 to 15 are probed. A board exists only if its config is stored for
             // this port.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ConfigBaseData.MAX_BOARD_NUM; i++)
             {
                 if (0 == CommConfig.ReadBoardConfigByUpperPort(m_iCommPort, i, ref strBnCfg))
                 {
@@ -470,11 +470,11 @@ namespace BIMS_HardwareDevice.CommDevices
                 // return value can therefore be less than num_boards.
                 while (num_add < num_boards)
                 {
-                    if (i_add >= 16)
+                    if (i_add >= ConfigBaseData.MAX_BOARD_NUM)
                     {
                         break;
                     }
-                    if (mBoardDic.Count >= 16)
+                    if (mBoardDic.Count >= ConfigBaseData.MAX_BOARD_NUM)
                     {
                         break;
                     }
@@ -497,11 +497,11 @@ namespace BIMS_HardwareDevice.CommDevices
                 int i_add = addr_start;
                 while (num_add < num_boards)
                 {
-                    if (i_add >= 16)
+                    if (i_add >= ConfigBaseData.MAX_BOARD_NUM)
                     {
                         break;
                     }
-                    if (mBoardDic.Count >= 16)
+                    if (mBoardDic.Count >= ConfigBaseData.MAX_BOARD_NUM)
                     {
                         break;
                     }

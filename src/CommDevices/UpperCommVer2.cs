@@ -24,7 +24,7 @@ namespace BIMS_HardwareDevice.CommDevices
         /// <summary>
         /// Every collector is reached on port 6000; only the IP address comes from configuration.
         /// </summary>
-        readonly int server_Port = 6000;
+        readonly int server_Port = ConfigBaseData.COMM_TCP_PORT;
 
         bool isOpen = false;         //是否打开联网状态
 
@@ -92,7 +92,7 @@ namespace BIMS_HardwareDevice.CommDevices
         {
             // serverIP is set only for CommType 1. Otherwise it stays empty, and the ping in
             // OpenCOM fails.
-            if (this.CommType == 1)  //TCPIP
+            if (this.CommType == (int)BIMS_RuntimeObject.DeviceType.NetSerial)  //TCPIP
             {
                 try
                 {

@@ -19,7 +19,7 @@ namespace BIMS_HardwareDevice.CommDevices
         NetworkStream stream = null;
 
         string serverIP = string.Empty;
-        readonly int server_Port = 6000;
+        readonly int server_Port = ConfigBaseData.COMM_TCP_PORT;
 
         bool isOpen = false;         //是否打开联网状态
 
@@ -81,7 +81,7 @@ namespace BIMS_HardwareDevice.CommDevices
 
         protected override void init_com_param()
         {
-            if (this.CommType == 1)  //TCPIP
+            if (this.CommType == (int)BIMS_RuntimeObject.DeviceType.NetSerial)  //TCPIP
             {
                 try
                 {
