@@ -94,11 +94,11 @@ namespace BIMS_HardwareDevice.CommDevices
             // index above 7 overflows itemp and throws.
             int[] itemp = new int[8];
 
-            int num0 = data0;
+            int remaining = data0;
 
             for (int j = 0; j <= index; j++)
             {
-                if (num0 % 2 == 1)
+                if (remaining % 2 == 1)
                 {
                     itemp[j] = 1;
                 }
@@ -106,7 +106,7 @@ namespace BIMS_HardwareDevice.CommDevices
                 {
                     itemp[j] = 0;
                 }
-                num0 = num0 / 2;
+                remaining = remaining / 2;
             }
             return (byte)itemp[index];
         }

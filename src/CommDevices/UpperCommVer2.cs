@@ -254,7 +254,7 @@ namespace BIMS_HardwareDevice.CommDevices
 
         protected override void mBackgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            DateTime timeNow = DateTime.MinValue; //最近一次系统时间
+            DateTime timeLast = DateTime.MinValue; //最近一次系统时间
 
             while (true)
             {
@@ -270,13 +270,13 @@ namespace BIMS_HardwareDevice.CommDevices
 
                 if (string.Equals(TransMode, "tcp"))
                 {
-                    DateTime tmp = DateTime.Now; //这次监控循环的开始时间
-                    // timeNow starts at MinValue, so the first pass always polls. After that,
+                    DateTime timeNow = DateTime.Now; //这次监控循环的开始时间
+                    // timeLast starts at MinValue, so the first pass always polls. After that,
                     // boards are read no more often than PollingInterval milliseconds.
-                    if (tmp.Subtract(timeNow).TotalMilliseconds >= PollingInterval) //当前时间与最近一次的时间差大于间隔时间
+                    if (timeNow.Subtract(timeLast).TotalMilliseconds >= PollingInterval) //当前时间与最近一次的时间差大于间隔时间
                     {
                         //记录本次循环
-                        timeNow = tmp;
+                        timeLast = timeNow;
 
                         try
                         {

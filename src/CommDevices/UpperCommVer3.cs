@@ -270,7 +270,7 @@ namespace BIMS_HardwareDevice.CommDevices
 
         protected override void mBackgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            DateTime timeNow = DateTime.MinValue; //最近一次系统时间
+            DateTime timeLast = DateTime.MinValue; //最近一次系统时间
 
             while (true)
             {
@@ -284,11 +284,11 @@ namespace BIMS_HardwareDevice.CommDevices
 
                 if (string.Equals(TransMode, "tcp"))
                 {
-                    DateTime tmp = DateTime.Now; //这次监控循环的开始时间
-                    if (tmp.Subtract(timeNow).TotalMilliseconds >= PollingInterval) //当前时间与最近一次的时间差大于间隔时间
+                    DateTime timeNow = DateTime.Now; //这次监控循环的开始时间
+                    if (timeNow.Subtract(timeLast).TotalMilliseconds >= PollingInterval) //当前时间与最近一次的时间差大于间隔时间
                     {
                         //记录本次循环
-                        timeNow = tmp;
+                        timeLast = timeNow;
 
                         try
                         {
